@@ -42,6 +42,49 @@ public sealed class ReviveRules
         DefibPrice = ClampInt(DefibPrice, 0, 10_000);
     }
 
+    // Within Validate's ranges the counts fit a byte, the time limit and price a ushort.
+    internal void Write(PacketWriter w)
+    {
+        w.Float(HoldSeconds);
+        w.Float(MaxDistance);
+        w.Byte((byte)Health);
+        w.Byte((byte)HealthLossPerRevive);
+        w.Byte((byte)MinHealth);
+        w.Byte((byte)Mode);
+        w.Byte((byte)RevivesPerPlayer);
+        w.Byte((byte)TeamRevivesMin);
+        w.Float(TeamRevivesPerPlayer);
+        w.UShort((ushort)TimeLimitSeconds);
+        w.Bool(AllowTombs);
+        w.Bool(DefibEnabled);
+        w.UShort((ushort)DefibPrice);
+    }
+
+    // An unknown Mode is refused.
+    internal static ReviveRules Read(PacketReader r)
+    {
+        var rules = new ReviveRules
+        {
+            HoldSeconds = r.Float(),
+            MaxDistance = r.Float(),
+            Health = r.Byte(),
+            HealthLossPerRevive = r.Byte(),
+            MinHealth = r.Byte(),
+            Mode = (ReviveMode)r.Byte(),
+            RevivesPerPlayer = r.Byte(),
+            TeamRevivesMin = r.Byte(),
+            TeamRevivesPerPlayer = r.Float(),
+            TimeLimitSeconds = r.UShort(),
+            AllowTombs = r.Bool(),
+            DefibEnabled = r.Bool(),
+            DefibPrice = r.UShort(),
+        };
+        if (!System.Enum.IsDefined(rules.Mode))
+            throw new PacketFormatException("bad mode");
+        rules.Validate();
+        return rules;
+    }
+
     static float Clamp(float v, float lo, float hi) => v < lo ? lo : v > hi ? hi : v;
     static int ClampInt(int v, int lo, int hi) => v < lo ? lo : v > hi ? hi : v;
 }
