@@ -152,14 +152,18 @@ public sealed class Lobby
 		Wait(0.1f);
 	}
 
-	/// <summary>The revive key (R) held for that long, then let go.</summary>
-	public void Hold(float seconds)
+	/// <summary>The revive key (R) held for that long, then let go; gives the prompt as it was just before.</summary>
+	public string Hold(float seconds)
 	{
 		Keyboard.current[Key.R].Press();
 		Wait(seconds);
+		var prompt = Prompt;
 		Keyboard.current[Key.R].Release();
 		Wait(0.1f);
+		return prompt;
 	}
+
+	public string Prompt => $"prompt: \"{Me.cursorTip.text}\" {Hud.holdInteractionFillAmount.fillAmount.ToString("P0", CultureInfo.InvariantCulture)}";
 
 	public void Wait(float seconds)
 	{
@@ -203,7 +207,7 @@ public sealed class Lobby
 		for (var i = 0; i < StartOfRound.Instance.allPlayerScripts.Length; i++)
 			if (GameObject.Find("LifelineTomb" + i) is { } tomb && tomb != null)
 				lines.Add($"tomb of {i} at {tomb.transform.position}");
-		lines.Add($"prompt: \"{Me.cursorTip.text}\" {Hud.holdInteractionFillAmount.fillAmount.ToString("P0", CultureInfo.InvariantCulture)}");
+		lines.Add(Prompt);
 		lines.Add($"toast: \"{Hud.tipsPanelBody.text}\"");
 		// The charges are what the terminal's "defib" tells; the line is parsed there, not shown.
 		var screen = Terminal.screenText.text;

@@ -32,7 +32,7 @@ while ((line = Console.ReadLine()) != null)
 		case "kill": lobby.Kill(N(1), !(w.Length > 2 && w[2] == "nobody")); break;
 		case "at": lobby.At(N(1), F(2), F(3), F(4)); break;
 		case "aim": lobby.Aim(N(1)); break;
-		case "hold": lobby.Hold(F(1)); break;
+		case "hold": Console.WriteLine(lobby.Hold(F(1))); break;
 		case "wait": lobby.Wait(F(1)); break;
 		case "term": Console.WriteLine(lobby.Term(Rest(1))); break;
 		case "credits": lobby.Terminal.groupCredits = N(1); break;

@@ -57,6 +57,10 @@ namespace GameNetcodeStuff
 			StartOfRound.Instance.livingPlayers--;
 			if (spawnBody) deadBody = DeadBodyInfo.Spawn(this);
 			HUDManager.Instance?.AddSpectateBox(this);
+			// The local player's HUD goes and the camera leaves their eyes.
+			if (this != GameNetworkManager.Instance?.localPlayerController) return;
+			HUDManager.Instance?.HideHUD(true);
+			StartOfRound.Instance.activeCamera = null;
 		}
 
 		public void TeleportPlayer(Vector3 pos, bool withRotation = false, float rot = 0f, bool allowInteractTrigger = false, bool enableController = true) =>

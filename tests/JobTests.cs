@@ -136,7 +136,9 @@ public class JobTests
 		Assert.Equal(new Vector3(0, 0, 0), me.transform.position);
 		Assert.True(me.deadBody == null);
 		Assert.Same(me.gameplayCamera, StartOfRound.Instance.activeCamera);
-		Assert.Equal(35, g.Hud.healthShown);
+		Assert.Equal((35, false), (g.Hud.healthShown, g.Hud.hudHidden));
+		// Every step of the revive ran.
+		Assert.DoesNotContain(g.Log, l => l.StartsWith("Error"));
 		var order = Assert.Single(SentOf<ApplyMsg>(g));
 		Assert.Equal(new ulong[] { 1, 2, 3 }, order.To);
 
