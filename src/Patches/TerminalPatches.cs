@@ -1,3 +1,4 @@
+using System;
 using HarmonyLib;
 using Lc.Common;
 
@@ -13,8 +14,8 @@ static class TerminalPatches
     {
         // The typed line is the last textAdded characters of the screen, as the game reads it.
         var screen = __instance.screenText.text;
-        var typed = screen.Substring(screen.Length - System.Math.Min(__instance.textAdded, screen.Length));
-        var words = typed.Trim().ToLowerInvariant().Split(' ', System.StringSplitOptions.RemoveEmptyEntries);
+        var typed = screen.Substring(screen.Length - Math.Min(__instance.textAdded, screen.Length));
+        var words = typed.Trim().ToLowerInvariant().Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (words.Length == 0 || words[0] != "defib" || words.Length > 2 || (words.Length == 2 && words[1] != "buy"))
             return true;
 
