@@ -26,8 +26,11 @@ public class Object
 		if (obj is null || obj.Destroyed) return;
 		obj.Destroyed = true;
 		Live.Remove(obj);
-		if (obj is GameObject go)
-			foreach (var c in go.Components.ToArray()) Destroy(c);
+		if (obj is not GameObject go) return;
+		foreach (var c in go.Components.ToArray()) Destroy(c);
+		// Children go with their parent, as in the engine.
+		foreach (var o in Live.ToArray())
+			if (o is GameObject child && ReferenceEquals(child.transform.parent, go.transform)) Destroy(child);
 	}
 
 	/// <summary>The stand-in loads no scenes, so every object is kept already.</summary>
