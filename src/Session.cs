@@ -13,7 +13,7 @@ internal static class Session
 	/// <summary>
 	/// A body that ends below this height counts as inside at death, whatever isInsideFactory said.
 	/// </summary>
-	private const float TombBelowY = -80f;
+	private const float InsideBelowY = -80f;
 
 	private static LifelineConfig _cfg = null!;
 
@@ -144,10 +144,10 @@ internal static class Session
 		_host.OnDeath(slot, new DeathRecord
 		{
 			AtMs = NowMs,
-			Position = V(pos),
+			Position = ToVec3(pos),
 			// Inside was read before the death; a body far below the map
 			// counts as inside too.
-			Inside = wasInside || pos.y < TombBelowY,
+			Inside = wasInside || pos.y < InsideBelowY,
 			InShip = p.isInHangarShipRoom,
 		});
 
@@ -311,12 +311,12 @@ internal static class Session
 				&& _host.TryDeath(target, out var rec))
 				tombPos = rec.Position;
 			else if (bodyPos != null)
-				tombPos = V(bodyPos.Value);
+				tombPos = ToVec3(bodyPos.Value);
 
 			refusal = _host!.Check(target,
 				body.isPlayerDead,
 				!asker.isPlayerDead && asker.isPlayerControlled,
-				V(asker.transform.position),
+				ToVec3(asker.transform.position),
 				tombPos,
 				now);
 		}
@@ -342,7 +342,7 @@ internal static class Session
 
 		// Commit may spend a charge, so the count is broadcast only when it changed.
 		var chargesBefore = _host!.Charges;
-		var order = _host.Commit(target, V(pos), inside, inShip, ToArray(Known), now);
+		var order = _host.Commit(target, ToVec3(pos), inside, inShip, ToArray(Known), now);
 		// The order goes to every client, not only those that have said hello.
 		Net.ToClients(ReviveHost.Order(order), Net.AllClients());
 		if (_host.Charges != chargesBefore)
@@ -580,18 +580,18 @@ internal static class Session
 	/// </summary>
 	private static PlayerControllerB? PlayerAt(int slot)
 	{
-		var pool = StartOfRound.Instance;
-		if (pool == null || pool.allPlayerScripts == null || slot < 0 || slot >= pool.allPlayerScripts.Length)
+		var round = StartOfRound.Instance;
+		if (round == null || round.allPlayerScripts == null || slot < 0 || slot >= round.allPlayerScripts.Length)
 			return null;
-		return pool.allPlayerScripts[slot];
+		return round.allPlayerScripts[slot];
 	}
 
 	private static PlayerControllerB? PlayerOfClient(ulong clientId)
 	{
-		var pool = StartOfRound.Instance;
-		if (pool == null || pool.allPlayerScripts == null)
+		var round = StartOfRound.Instance;
+		if (round == null || round.allPlayerScripts == null)
 			return null;
-		foreach (var p in pool.allPlayerScripts)
+		foreach (var p in round.allPlayerScripts)
 		{
 			// Scripts that are neither controlled nor dead are skipped; the first match wins.
 			if (p != null && p.actualClientId == clientId && (p.isPlayerControlled || p.isPlayerDead))
@@ -602,12 +602,12 @@ internal static class Session
 
 	private static int PlayerCount()
 	{
-		var pool = StartOfRound.Instance;
+		var round = StartOfRound.Instance;
 		// Gives 1 when no round exists, otherwise connectedPlayersAmount + 1: 3 connected gives 4.
-		return pool == null ? 1 : pool.connectedPlayersAmount + 1;
+		return round == null ? 1 : round.connectedPlayersAmount + 1;
 	}
 
-	private static Vec3 V(Vector3 v) => new(v.x, v.y, v.z);
+	private static Vec3 ToVec3(Vector3 v) => new(v.x, v.y, v.z);
 
 	/// <summary>
 	/// Builds a fresh array on each call, so later changes to Known do not alter it.
