@@ -243,20 +243,20 @@ internal static class Session
 
 	private static void HostReceive(ulong sender, byte[] data, long now)
 	{
-		// TryDecode kinds 0 and 2 are dropped silently. Any other failure is reported as a version
-		// mismatch, once per sender.
-		var msg = Wire.TryDecode(data, out var badKind);
+		// TryDecode's badProtocol 0 and Wire.Protocol are dropped silently. Any other failure is reported
+		// as a version mismatch, once per sender.
+		var msg = Wire.TryDecode(data, out var badProtocol);
 		if (msg == null)
 		{
 			// A packet from another protocol version gets one warning per sender.
-			switch (badKind)
+			switch (badProtocol)
 			{
 			case 0:
-			case 2:
+			case Wire.Protocol:
 				break;
 			default:
 				Log.WarnOnce($"Lifeline.Version.{sender}",
-					$"Lifeline: a player runs another Lifeline version (protocol {badKind}); everyone needs the same one.");
+					$"Lifeline: a player runs another Lifeline version (protocol {badProtocol}); everyone needs the same one.");
 				break;
 			}
 			return;
@@ -321,9 +321,9 @@ internal static class Session
 				now);
 		}
 
-		// A request passes only with the default refusal and a known position. Any refusal goes to
+		// A request passes only with Refusal.None and a known position. Any refusal goes to
 		// the asker alone.
-		if (refusal != default(Refusal) || tombPos == null)
+		if (refusal != Refusal.None || tombPos == null)
 		{
 			Net.ToClients(Wire.Encode(new RefusedMsg { Slot = (byte)target, Reason = refusal }), new[] { sender });
 			if (_cfg.DebugLog.Value)

@@ -193,8 +193,8 @@ public sealed class RefusedMsg : Msg
 	{
 		Slot = r.Byte();
 		Reason = (Refusal)r.Byte();
-		// Any reason byte above 10 becomes Unknown.
-		if ((byte)Reason > 10)
+		// Any reason byte past NotEnoughCredits becomes Unknown.
+		if (Reason > Refusal.NotEnoughCredits)
 			Reason = Refusal.Unknown;
 	}
 }

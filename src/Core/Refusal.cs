@@ -1,7 +1,7 @@
 namespace Lifeline.Core;
 
-/// Why the host said no. None lets a request through; RefusedMsg reads any byte above 10 as
-/// Unknown.
+/// Why the host said no. None lets a request through; RefusedMsg reads any byte past
+/// NotEnoughCredits as Unknown.
 public enum Refusal : byte
 {
 	None,

@@ -18,15 +18,15 @@ public static class Wire
 	}
 
 	/// <summary>
-	/// The message, or null. badKind is 0 on success and for empty data, the protocol byte of a
+	/// The message, or null. badProtocol is 0 on success and for empty data, the protocol byte of a
 	/// packet of another protocol, and Protocol for one of ours that does not read.
 	/// </summary>
-	public static Msg? TryDecode(byte[] data, out int badKind)
+	public static Msg? TryDecode(byte[] data, out int badProtocol)
 	{
-		badKind = 0;
+		badProtocol = 0;
 		if (data == null || data.Length == 0)
 			return null;
-		badKind = data[0];
+		badProtocol = data[0];
 		if (data[0] != Protocol)
 			return null;
 		try
@@ -52,7 +52,7 @@ public static class Wire
 			// Bytes left over mean the sender wrote another layout.
 			if (r.HasMore)
 				return null;
-			badKind = 0;
+			badProtocol = 0;
 			return m;
 		}
 		catch (PacketFormatException)
