@@ -98,8 +98,7 @@ static class Net
         var m = NetworkManager.Singleton;
         // Only the host has the list; elsewhere the empty result makes ToClients do nothing.
         if (m == null || !m.IsServer) return Array.Empty<ulong>();
-        var ids = new List<ulong>(m.ConnectedClientsIds);
-        return ids.ToArray();
+        return new List<ulong>(m.ConnectedClientsIds).ToArray();
     }
 
     /// <summary>control traffic from a client to the host (host listens on OnServerReceived)</summary>

@@ -3,6 +3,7 @@ using Lc.Common;
 using Lifeline.Core;
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Reflection;
 using Unity.Netcode;
 using UnityEngine;
@@ -175,7 +176,7 @@ static class ReviveApplier
             hud.SetNearDepthOfFieldEnabled(false);
             hud.audioListenerLowPass.enabled = false;
             hud.cadaverFilter = 0f;
-            hud.UpdateHealthUI((int)o.Health, false);
+            hud.UpdateHealthUI(o.Health, false);
         }
     }
 
@@ -214,14 +215,14 @@ static class ReviveApplier
         {
             int added = (int)_boxesAdded.GetValue(hud);
             float y = box.transform.GetComponent<RectTransform>().anchoredPosition.y;
-            var above = new System.Collections.Generic.List<RectTransform>();
+            var others = new List<RectTransform>();
             foreach (DictionaryEntry e in boxes)
             {
                 var b = e.Key as Animator;
                 if (b != null && !ReferenceEquals(b, box) && b.gameObject.activeSelf)
-                    above.Add(b.transform.GetComponent<RectTransform>());
+                    others.Add(b.transform.GetComponent<RectTransform>());
             }
-            foreach (var rt in above)
+            foreach (var rt in others)
                 if (rt.anchoredPosition.y < y)
                     rt.anchoredPosition = new Vector2(rt.anchoredPosition.x, rt.anchoredPosition.y + 70f);
             _boxesAdded.SetValue(hud, Math.Max(0, added - 1));
