@@ -36,7 +36,7 @@ public class WireTests
 	}
 
 	[Fact]
-	public void UnreadablePacketsOfOurProtocolGiveNullAndKind2()
+	public void UnreadablePacketsOfOurProtocolGiveNullAndOurProtocolByte()
 	{
 		var apply = Wire.Encode(new ApplyMsg { Order = new ReviveOrder { Seq = 1, Health = 35 } });
 		var rules = Wire.Encode(new RulesMsg());
@@ -60,8 +60,8 @@ public class WireTests
 		};
 		foreach (var b in bad)
 		{
-			Assert.Null(Wire.TryDecode(b, out var kind));
-			Assert.Equal(2, kind);
+			Assert.Null(Wire.TryDecode(b, out var badProtocol));
+			Assert.Equal(2, badProtocol);
 		}
 	}
 
@@ -75,7 +75,7 @@ public class WireTests
 	}
 
 	[Fact]
-	public void ReasonAbove10ReadsAsUnknown()
+	public void ReasonPastNotEnoughCreditsReadsAsUnknown()
 	{
 		var msg = (RefusedMsg)Wire.TryDecode(new byte[] { 2, 9, 1, 11 }, out _)!;
 		Assert.Equal(Refusal.Unknown, msg.Reason);

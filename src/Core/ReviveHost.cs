@@ -83,7 +83,7 @@ public sealed class ReviveHost
 		// A charge lets one revive past the limit.
 		if (AtLimit(target) && !(Rules.DefibEnabled && Charges > 0))
 			return Refusal.NoRevivesLeft;
-		return default;
+		return Refusal.None;
 	}
 
 	/// <summary>
